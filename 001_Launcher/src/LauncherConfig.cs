@@ -7,14 +7,15 @@ namespace Launcher;
 internal sealed class LauncherConfig
 {
     private const string ConfigFileName = "launcher.config.json";
-    private const string UpdateRootUrl = "https://updates.example/autoupdate/";
+    private static string UpdateRootUrl => Environment.GetEnvironmentVariable("LAUNCHER_UPDATE_ROOT_URL") ?? "https://updates.example/autoupdate/";
+    private static string InstallRoot => Environment.GetEnvironmentVariable("LAUNCHER_INSTALL_ROOT") ?? @"C:\";
 
     public string AppName { get; set; } = "";
 
     /// <summary>
-    /// With AppName Foo, this gives C:\Foo\, and VersionUrl ends in autoupdate/Foo/version.txt.
+    /// With AppName Foo, this gives InstallRoot\Foo\, and VersionUrl ends in Foo/version.txt.
     /// </summary>
-    public string InstallDir => EnsureTrailingSeparator(Path.Combine(@"C:\", AppName));
+    public string InstallDir => EnsureTrailingSeparator(Path.Combine(InstallRoot, AppName));
     public string BaseUrl => UpdateRootUrl + AppName + "/";
     public string VersionUrl => BaseUrl + "version.txt";
     public static string ConfigPath => Path.Combine(AppContext.BaseDirectory, ConfigFileName);
