@@ -203,7 +203,7 @@ namespace UpdateSystem.Core
       string[] segments = normalized.Split('/', '\\');
       // Rejects segments made only of dots and spaces that contain at least two dots, such as ".."
       // or ". .".
-      if (segments.Any(segment => segment.TrimEnd(' ', '.').Length == 0 && segment.Contains("..")))
+      if (segments.Any(segment => segment.TrimEnd(' ', '.').Length == 0 && segment.Count(c => c == '.') >= 2))
         throw new System.IO.InvalidDataException("Manifest " + section + " 路徑不可包含上層目錄: " + path);
     }
 
