@@ -12,7 +12,7 @@ first use, kept in cert/ beside this file (never committed), and trusted for Mon
 
 Usage: serve.py --root SITE_FOLDER [--port PORT]   (port 0 picks a free one)
 """
-import argparse, functools, http.server, os, ssl, subprocess, sys
+import argparse, functools, http.server, os, secrets, ssl, subprocess, sys
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 
@@ -22,8 +22,11 @@ def certificate():
     cert, key = os.path.join(folder, "cert.pem"), os.path.join(folder, "key.pem")
     if not (os.path.exists(cert) and os.path.exists(key)):
         os.makedirs(folder, exist_ok=True)
+        # cert-sync makes the user store hold exactly the list given, and drops a new certificate
+        # whose subject matches the one it replaces; a subject of its own keeps each one apart.
+        subject = "/CN=localhost/O=update-server stand-in %s" % secrets.token_hex(4)
         subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650",
-                        "-keyout", key, "-out", cert, "-subj", "/CN=localhost",
+                        "-keyout", key, "-out", cert, "-subj", subject,
                         "-addext", "subjectAltName=DNS:localhost"], check=True, capture_output=True)
     subprocess.run(["cert-sync", "--user", cert], check=True, capture_output=True)
     return cert, key
