@@ -12,7 +12,7 @@ first use, kept in cert/ beside this file (never committed), and trusted for Mon
 
 Usage: serve.py --root SITE_FOLDER [--port PORT]   (port 0 picks a free one)
 """
-import argparse, functools, http.server, os, secrets, ssl, subprocess, sys
+import argparse, functools, http.server, os, secrets, ssl, subprocess
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 
@@ -32,11 +32,6 @@ def certificate():
     return cert, key
 
 
-class Handler(http.server.SimpleHTTPRequestHandler):
-    def log_message(self, format, *args):
-        sys.stderr.write("%s %s\n" % (self.log_date_time_string(), format % args))
-
-
 def main():
     parser = argparse.ArgumentParser()
     parser.add_argument("--root", required=True)
@@ -44,7 +39,7 @@ def main():
     args = parser.parse_args()
 
     cert, key = certificate()
-    handler = functools.partial(Handler, directory=os.path.abspath(args.root))
+    handler = functools.partial(http.server.SimpleHTTPRequestHandler, directory=os.path.abspath(args.root))
     server = http.server.ThreadingHTTPServer(("localhost", args.port), handler)
     context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
     context.load_cert_chain(cert, key)

@@ -73,10 +73,12 @@ public abstract class SiteTests(SiteFixture site)
 
     protected string InDir(string path) => Path.Combine(Dir, path);
 
-    protected void Install(string path, string content)
+    protected void Install(string path, string content) => Write(Dir, path, content);
+
+    private static void Write(string root, string path, string content)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(InDir(path))!);
-        File.WriteAllText(InDir(path), content);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, path))!);
+        File.WriteAllText(Path.Combine(root, path), content);
     }
 
     protected void InstallPos(string version)
@@ -92,11 +94,7 @@ public abstract class SiteTests(SiteFixture site)
         string from = Path.Combine(SiteFixture.Scratch, "release", App, version);
         Directory.CreateDirectory(Path.Combine(from, "App"));
         File.Copy(Path.Combine(Bin, "POS.exe"), Path.Combine(from, "App/POS.exe"), true);
-        foreach (var file in files)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(from, file.Key))!);
-            File.WriteAllText(Path.Combine(from, file.Key), file.Value);
-        }
+        foreach (var file in files) Write(from, file.Key, file.Value);
         var args = new List<string> { Site.Publisher, "--root", SiteFixture.Root, "--app", App, "--version", version, "--from", from };
         if (delete.Length > 0) args.AddRange(new[] { "--delete" }.Concat(delete));
         using var process = SiteFixture.Run(args.ToArray());
@@ -104,11 +102,7 @@ public abstract class SiteTests(SiteFixture site)
         Assert.Equal(0, process.ExitCode);
     }
 
-    protected void SiteVersion(string app, string content)
-    {
-        Directory.CreateDirectory(Path.Combine(SiteFixture.Root, app));
-        File.WriteAllText(Path.Combine(SiteFixture.Root, app, "version.txt"), content);
-    }
+    protected void SiteVersion(string app, string content) => Write(SiteFixture.Root, app + "/version.txt", content);
 
     protected static string Hash(string content) =>
         BitConverter.ToString(SHA256.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(content))).Replace("-", "").ToLowerInvariant();
