@@ -21,7 +21,8 @@ namespace Updater
       if (args.Length < 5)
       {
         MessageBox.Show("參數不足，請透過 Launcher 啟動。");
-        Application.Exit();
+        // The message loop has not started yet, so the form closes itself once it loads.
+        this.Load += (s, e) => Close();
       }
       else
       {
