@@ -26,13 +26,13 @@ namespace Updater
       }
       else
       {
-        string appRoot = args[1];
-        string updateRoot = args[2];
-        string targetVersion = args[3];
-        string executablePath = args[4];
+        string targetVersion = args[1];
+        string installDir = args[2];
+        string baseUrl = args[3];
+        string mainAppExe = args[4];
 
         // 2. 初始化 UpdateManager
-        UpdateManager manager = new UpdateManager(appRoot, updateRoot, targetVersion, executablePath);
+        UpdateManager manager = new UpdateManager(targetVersion, installDir, baseUrl, mainAppExe);
 
         // 3. 當視窗顯示後開始執行更新
         this.Shown += async (s, e) =>
