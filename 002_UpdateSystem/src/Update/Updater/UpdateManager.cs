@@ -130,13 +130,12 @@ namespace Update.Updater
 
                     onProgress("正在建立更新前備份...", 65);
                     // Named by local time to the millisecond, e.g. 20240101_093015_123.
-                    string currentBackupDir = CreateBackupDirectory();
-                    backupDir = currentBackupDir;
+                    backupDir = CreateBackupDirectory();
 
                     foreach (var file in regularFiles)
                     {
                         string localPath = GetSafePath(_baseDir, file.Path);
-                        string backupPath = GetSafePath(currentBackupDir, file.Path);
+                        string backupPath = GetSafePath(backupDir, file.Path);
                         // When this is false there is no backup file, and rollback deletes the
                         // newly added file instead of restoring it.
                         bool hadOriginal = File.Exists(localPath);
@@ -152,7 +151,7 @@ namespace Update.Updater
 
                     foreach (var target in deleteTargets)
                     {
-                        string backupPath = GetSafePath(currentBackupDir, target.RelativePath);
+                        string backupPath = GetSafePath(backupDir, target.RelativePath);
                         EnsureDirectory(backupPath);
                         File.Copy(target.FullPath, backupPath, true);
                         deleteRecords.Add(new BackupRecord(target.RelativePath, target.FullPath, backupPath, true));
